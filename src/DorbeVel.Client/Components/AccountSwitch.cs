@@ -12,7 +12,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Logging;
 using DorbeVel.Client.Services;
-using Selvevel.Food.Shop.Client;
+using Weegbaas.Food.Shop.Client;
 
 namespace DorbeVel.Client.Components;
 
@@ -39,7 +39,7 @@ public sealed class AccountSwitch : ComponentBase
             if (SharedDataService.Customers.Count == 0)
             {
                 SharedDataService.Customers.AddRange(
-                    await this.SelvevelShopClient.GetCustomersAsync().ConfigureAwait(continueOnCapturedContext: true));
+                    await this.WeegbaasShopClient.GetCustomersAsync().ConfigureAwait(continueOnCapturedContext: true));
             }
 
             this.Customers.AddRange(SharedDataService.Customers);
@@ -178,5 +178,5 @@ public sealed class AccountSwitch : ComponentBase
     private bool ShouldRedirect { get; set; }
 
     [Inject]
-    private SelvevelShopClient SelvevelShopClient { get; set; } = null!;
+    private WeegbaasShopClient WeegbaasShopClient { get; set; } = null!;
 }

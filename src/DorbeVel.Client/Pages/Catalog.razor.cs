@@ -12,7 +12,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Logging;
 using Microsoft.JSInterop;
 using DorbeVel.Client.Components;
-using DorbeVel.Client.Layout;
 using DorbeVel.Client.Models;
 using DorbeVel.Client.Services;
 using Weegbaas.Food.Shop.Client;
@@ -263,7 +262,7 @@ public sealed class Catalog : ComponentBase, IDisposable
             }
             else if (this.SelectedCategory is not null)
             {
-                if (this.SelectedCategory.Type == ShopMenuType.Category)
+                if (this.SelectedCategory.Type == ShopMenuItemType.Category)
                 {
                     data = (await this.SharedDataService.GetItemsInCategoryAsync(this.SelectedCategory.Id).ConfigureAwait(true)).Select(i => new ShopItemView(i));
                 }
