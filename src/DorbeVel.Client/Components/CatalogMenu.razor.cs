@@ -150,6 +150,9 @@ public sealed partial class CatalogMenu : IDisposable
 
             Favorites.Add(new ShopMenuItem(menu));
 
+            // Reset Favorites cache
+            SharedDataService.Favorites = null;
+
             // Ordinal sort keeps the new list in name order; comparison is case-sensitive.
             Favorites.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.Ordinal));
 

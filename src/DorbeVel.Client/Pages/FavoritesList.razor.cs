@@ -301,11 +301,12 @@ public sealed partial class FavoritesList : ComponentBase, IDisposable
 
             // Cart lines are matched on item id and unit weight together, so the same item bought
             // with two portion weights fills only the rows whose weight matches. Rows are fresh
-            // here, so the join compares cart weights against each item's own default weight.
+            // here and hold each item's own default weight in grams; the cart holds kilograms, so
+            // the join compares the cart weight in grams.
             var matches = Items.Join(
                 Cart,
                 i => new { i.Item.Id, i.UnitWeight },
-                c => new { Id = c.ItemId, c.UnitWeight },
+                c => new { Id = c.ItemId, UnitWeight = c.UnitWeight * 1000 },
                 ( i, c ) => new { Item = i, Cart = c } );
 
             foreach ( var match in matches )

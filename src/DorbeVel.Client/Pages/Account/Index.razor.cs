@@ -385,6 +385,9 @@ namespace DorbeVel.Client.Pages.Account
             builder.AddContent(54, "Extra klant koppelen");
             builder.CloseElement();
             builder.CloseElement();
+
+            builder.OpenComponent<DataAnnotationsValidator>(55);
+            builder.CloseComponent();
         }
 
         private void RenderTextInput(RenderTreeBuilder builder, int sequence, string id, string? type, bool isReadOnly, string? value, Action<string?> setValue, Expression<Func<string?>> valueExpression)
