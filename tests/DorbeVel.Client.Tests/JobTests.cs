@@ -5,6 +5,7 @@ using DorbeVel.Client.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Extensions.DependencyInjection;
+using Weegbaas.Food.Shared.API.Input;
 using Weegbaas.Food.Shop.Client;
 
 namespace DorbeVel.Client.Tests;
@@ -64,4 +65,342 @@ public class JobTests : ShopTest
         catalog.Render(p => p.Add(c => c.CategoryId, 21).Add(c => c.CategoryName, "vlees"));
         catalog.WaitForAssertion(() => Assert.Contains("€ 9,95", catalog.Find(".items .price").TextContent));
     }
+
+    [Fact]
+    public async Task Job03_Search()
+    {
+        await SignInAsync("jan");
+        var catalog = Render<Catalog>();
+        catalog.WaitForElement("input[title=Zoekopdracht]");
+        await catalog.InvokeAsync(() => catalog.Find("input[title=Zoekopdracht]").ChangeAsync("   "));
+        await catalog.InvokeAsync(() => catalog.Find("aside form").SubmitAsync());
+        Assert.Empty(Navigation.History);
+
+        await catalog.InvokeAsync(() => catalog.Find("input[title=Zoekopdracht]").ChangeAsync("tomaten"));
+        await catalog.InvokeAsync(() => catalog.Find("aside form").SubmitAsync());
+        Assert.EndsWith("/bestellen/zoek/tomaten", Navigation.History.First().Uri);
+
+        catalog.Render(p => p.Add(c => c.Query, "tomaten"));
+        catalog.WaitForAssertion(() => Assert.Equal("Trostomaten", catalog.Find(".items .name").TextContent));
+        Assert.Contains("Zoekresultaten", catalog.Markup);
+
+        catalog.Render(p => p.Add(c => c.Query, "spruitjes"));
+        catalog.WaitForAssertion(() => Assert.Contains("Er zijn geen artikelen gevonden!", catalog.Markup));
+    }
+
+    [Fact]
+    public async Task Job04_ItemPage()
+    {
+        await SignInAsync("jan");
+        var page = RenderItem(101, "trostomaten");
+        page.WaitForElement("input[name=related_104]");
+        Assert.Equal("Trostomaten", page.Find("h4").TextContent);
+        Assert.Contains("bestellen per kg (€ 3,95)", page.Find("#dd2").TextContent);
+        Assert.Contains("Rijpe trostomaten uit Nederland.<br>Per kilo", page.Markup);
+        Assert.Contains("Leverbaar vanaf", page.Markup);
+
+        await page.InvokeAsync(() => page.FindAll(".thumb")[1].ClickAsync(new()));
+        Assert.Equal("assets/camera_24px.svg?trostomaten-2", page.Find(".image img").GetAttribute("src"));
+
+        await page.InvokeAsync(() => page.FindAll(".dropdown-item")[1].ClickAsync(new()));
+        Assert.Contains("bestellen per doos (€ 17,50)", page.Find("#dd2").TextContent);
+        Assert.Single(page.FindAll(".add-to-cart input"));
+        await page.InvokeAsync(() => page.FindAll(".dropdown-item")[0].ClickAsync(new()));
+
+        // The button waits for pieces and, for kg, a portion in grams.
+        await page.InvokeAsync(() => page.Find("input[step='1'][min='1']").InputAsync("3"));
+        Assert.True(page.Find("button[title='Voeg toe aan bestelling']").HasAttribute("disabled"));
+        await page.InvokeAsync(() => page.Find("input[min='0']").InputAsync("250"));
+        await page.InvokeAsync(() => page.Find("input[name=related_104]").ChangeAsync(true));
+        await page.InvokeAsync(() => page.Find("button[title='Voeg toe aan bestelling']").ClickAsync(new()));
+
+        var cart = (await CartService.GetCartAsync()).ToList();
+        Assert.Equal(2, cart.Count);
+        Assert.Equal((101, 3, 0.75m, "kg", (decimal?)0.25m), (cart[0].ItemId, cart[0].Pieces, cart[0].Quantity, cart[0].Unit, cart[0].UnitWeight));
+        Assert.Equal((104, 3, 3m, "stuk"), (cart[1].ItemId, cart[1].Pieces, cart[1].Quantity, cart[1].Unit));
+
+        // A portion under 5 g asks first; declining adds nothing.
+        Confirm.SetResult(false);
+        await page.InvokeAsync(() => page.Find("input[step='1'][min='1']").InputAsync("1"));
+        await page.InvokeAsync(() => page.Find("input[min='0']").InputAsync("3"));
+        await page.InvokeAsync(() => page.Find("button[title='Voeg toe aan bestelling']").ClickAsync(new()));
+        Assert.Contains("3 gram", (string)Confirm.Invocations.Single().Arguments[0]!);
+        Assert.Equal(2, (await CartService.GetCartAsync()).Count());
+    }
+
+    [Fact]
+    public async Task Job05_PutAnItemOnAList()
+    {
+        await SignInAsync("jan");
+        var page = RenderItem(101, "trostomaten");
+        page.WaitForElement("input[name=related_104]");
+        await page.InvokeAsync(() => page.Find("input[min='0']").InputAsync("300"));
+        await page.InvokeAsync(() => page.Find("button.btn-icon").ClickAsync(new()));
+        Assert.Equal("addToListModal", OpenModal.Invocations.Single().Arguments[0]);
+
+        page.WaitForElement("#list");
+        await page.InvokeAsync(() => page.Find("#list").ChangeAsync("2"));
+        await page.InvokeAsync(() => page.Find("#addToListModal form").SubmitAsync());
+
+        var line = Store.Lists.Single(l => l.Id == 2).Lines.Last();
+        Assert.Equal((101, "kg", (decimal?)0.3m), (line.ItemId, line.Unit, line.UnitWeight));
+    }
+
+    [Fact]
+    public async Task Job06_FavouritesLists()
+    {
+        await SignInAsync("jan");
+        var menu = Render<CatalogMenu>();
+        menu.WaitForAssertion(() => Assert.Contains("Weekbestelling", menu.Markup));
+        await menu.InvokeAsync(() => menu.FindAll("a").Single(a => a.TextContent == "Lijst toevoegen").ClickAsync(new()));
+        await menu.InvokeAsync(() => menu.Find("input[title=Naam]").ChangeAsync(""));
+        await menu.InvokeAsync(() => menu.Find("form:has(input[title=Naam])").SubmitAsync());
+        Assert.Equal(3, Store.Lists.Count);
+        await menu.InvokeAsync(() => menu.Find("input[title=Naam]").ChangeAsync("Feest"));
+        await menu.InvokeAsync(() => menu.Find("form:has(input[title=Naam])").SubmitAsync());
+        Assert.Equal("Feest", Store.Lists.Last().Name);
+        Assert.Contains(">Feest<", menu.Markup);
+
+        var list = RenderList(1);
+        list.WaitForAssertion(() => Assert.Equal(
+            new[] { "Groente & Fruit / Groente", "Vlees & Vis / Vlees" },
+            list.FindAll(".catalog div.mt-4.mb-2").Select(g => g.TextContent)));
+
+        // Artikelen toevoegen: an item from a chosen category.
+        await list.InvokeAsync(() => list.FindAll("a").Single(a => a.TextContent.Contains("Artikelen toevoegen")).ClickAsync(new()));
+        Assert.Equal("addManyToListModal", OpenModal.Invocations.Last().Arguments[0]);
+        await list.InvokeAsync(() => list.Find("#itemgroup").ChangeAsync("3"));
+        // The items load on Task.Run, whose StateHasChanged is refused off the renderer's thread
+        // here (the browser has only one), so the test renders again until they are in.
+        for (var i = 0; i < 50 && !list.Find("#addManyToListModal").TextContent.Contains("Jonge kaas"); i++)
+        {
+            list.Render();
+            await Task.Delay(200);
+        }
+
+        await list.InvokeAsync(() => list.FindAll("#addManyToListModal .pt-1").Single(r => r.TextContent.Contains("Jonge kaas")).QuerySelector("a")!.ClickAsync(new()));
+        list.WaitForAssertion(() => Assert.NotNull(Row(list, "Jonge kaas")));
+        Assert.Contains(Store.Lists[0].Lines, l => l.ItemId == 108);
+
+        // The unit select, the portion through the edit dialog, and deleting a row.
+        await list.InvokeAsync(() => Row(list, "Kipfilet").QuerySelector("select")!.ChangeAsync("stuk"));
+        Assert.True(Row(list, "Kipfilet").QuerySelector("input[title=Portiegewicht]")!.HasAttribute("disabled"));
+        await list.InvokeAsync(() => Row(list, "Kipfilet").QuerySelector("button[title='Bestellijst bewerken']")!.ClickAsync(new()));
+        await list.InvokeAsync(() => list.Find("#unitWeight").ChangeAsync("200"));
+        await list.InvokeAsync(() => list.Find("#addToListModal form").SubmitAsync());
+        Assert.Equal(0.2m, Store.Lists[0].Lines.Single(l => l.ItemId == 105).UnitWeight);
+        Assert.Equal("200", Row(list, "Kipfilet").QuerySelector("input[title=Portiegewicht]")!.GetAttribute("value"));
+
+        await list.InvokeAsync(() => Row(list, "Komkommer").QuerySelector("button[title='Van bestellijst verwijderen']")!.ClickAsync(new()));
+        Assert.Null(Row(list, "Komkommer"));
+        Assert.DoesNotContain(Store.Lists[0].Lines, l => l.ItemId == 102);
+
+        var assortment = RenderList(0);
+        assortment.WaitForAssertion(() => Assert.Equal(Store.Items.Count, assortment.FindAll("input[title=Aantal]").Count));
+        Assert.Contains("Assortiment", assortment.Markup);
+    }
+
+    /// <summary>
+    /// A kg row puts its line in the cart; the list opened again shows that line and changes it.
+    /// </summary>
+    [Fact]
+    public async Task Job06_ListRowKeepsItsCartLine()
+    {
+        await SignInAsync("jan");
+        var list = RenderList(1);
+        list.WaitForAssertion(() => Assert.NotNull(Row(list, "Trostomaten")));
+        await list.InvokeAsync(() => Row(list, "Trostomaten").QuerySelector("input[title=Aantal]")!.ChangeAsync("4"));
+        list.WaitForAssertion(() => Assert.Single(CartService.GetCartAsync().Result));
+        var line = (await CartService.GetCartAsync()).Single();
+        Assert.Equal((101, 4, 1.00m, (decimal?)0.25m), (line.ItemId, line.Pieces, line.Quantity, line.UnitWeight));
+
+        var again = RenderList(1);
+        again.WaitForAssertion(() => Assert.Equal("4", Row(again, "Trostomaten").QuerySelector("input[title=Aantal]")!.GetAttribute("value")));
+        Assert.Equal("250", Row(again, "Trostomaten").QuerySelector("input[title=Portiegewicht]")!.GetAttribute("value"));
+
+        await again.InvokeAsync(() => Row(again, "Trostomaten").QuerySelector("input[title=Aantal]")!.ChangeAsync("6"));
+        again.WaitForAssertion(() => Assert.Equal(6, CartService.GetCartAsync().Result.Single().Pieces));
+        Assert.Equal(line.Id, (await CartService.GetCartAsync()).Single().Id);
+
+        await again.InvokeAsync(() => Row(again, "Trostomaten").QuerySelector("input[title=Aantal]")!.ChangeAsync(""));
+        again.WaitForAssertion(() => Assert.Empty(CartService.GetCartAsync().Result));
+    }
+
+    [Fact]
+    public async Task Job07_CartAndOrdering()
+    {
+        await SignInAsync("jan");
+        await CartService.AddAsync(new ShopCartView { Id = Guid.NewGuid(), ItemId = 102, ItemName = "Komkommer", ItemNumber = "1002", Pieces = 10, Quantity = 10, Unit = "stuk", UnitPrice = 0.79m });
+        await CartService.AddAsync(new ShopCartView { Id = Guid.NewGuid(), ItemId = 104, ItemName = "Verse basilicum", ItemNumber = "1004", Pieces = 2, Quantity = 2, Unit = "stuk", UnitPrice = 1.25m });
+        // The customer comes from the catalogue, which has loaded the shared user info.
+        await Services.GetRequiredService<SharedDataService>().GetUserInfoAsync();
+        var layout = Render<MainLayout>(p => p.Add(l => l.Body, b =>
+        {
+            b.OpenComponent<Pages.Cart>(0);
+            b.CloseComponent();
+        }));
+        layout.WaitForElement(".cart-box");
+        layout.WaitForAssertion(() => Assert.Equal("2", layout.Find("header .d-md-flex .cart div").TextContent));
+
+        await layout.InvokeAsync(() => layout.FindAll(".cart-box a.link-icon")[1].ClickAsync(new()));
+        Assert.Equal("1", layout.Find("header .d-md-flex .cart div").TextContent);
+        Assert.DoesNotContain("Verse basilicum", layout.Find(".cart-box").TextContent);
+
+        // Emptying asks first; declining keeps the cart.
+        Confirm.SetResult(false);
+        await layout.InvokeAsync(() => layout.FindAll("a").Single(a => a.TextContent == "Winkelwagen leegmaken").ClickAsync(new()));
+        Assert.Single(await CartService.GetCartAsync());
+
+        await layout.InvokeAsync(() => layout.Find(".cart-box input.w-100:not([type])").ChangeAsync("Graag voor acht uur"));
+        var date = DateTime.Parse(layout.Find(".cart-box select option:checked").GetAttribute("value")!);
+        await layout.InvokeAsync(() => layout.Find("form").SubmitAsync());
+
+        var order = Store.Orders.Last();
+        Assert.Equal((1, date, "Graag voor acht uur"), (order.CustomerId, order.DeliveryDate, order.Comments));
+        Assert.Equal(("Komkommer", 10m, 7.90m), (order.Lines.Single().Name, order.Lines.Single().QuantityOrdered, order.Lines.Single().LinePrice));
+        Assert.Empty(await CartService.GetCartAsync());
+        Assert.Equal("0", layout.Find("header .d-md-flex .cart div").TextContent);
+        Assert.EndsWith("/winkelwagen/bevestigd", Navigation.History.First().Uri);
+    }
+
+    [Fact]
+    public async Task Job08_PaymentStatus()
+    {
+        await SignInAsync("jan");
+        Navigation.NavigateTo("/winkelwagen/bevestigd?orderId=1");
+        var page = Render<CartConfirmed>();
+        page.WaitForAssertion(() => Assert.Contains("Je betaling is mislukt.", page.Markup));
+
+        await page.InvokeAsync(() => page.Find("button").ClickAsync(new()));
+        Assert.Equal("http://localhost/winkelwagen/bevestigd?orderId=1", Navigation.History.First().Uri);
+
+        var back = Render<CartConfirmed>();
+        back.WaitForAssertion(() => Assert.Contains("Je betaling wordt verwerkt.", back.Markup));
+    }
+
+    [Fact]
+    public async Task Job09_AccountDetails()
+    {
+        await SignInAsync("jan");
+        var page = Render<Pages.Account.Index>();
+        page.WaitForAssertion(() => Assert.Equal(("Restaurant De Gouden Lepel", "Marktweg 1"),
+            (page.Find("#name").GetAttribute("value"), page.Find("#address1").GetAttribute("value"))));
+        Assert.Equal("1", page.Find("#number").GetAttribute("value"));
+
+        // Another postcode clears the number: the form is invalid until the lookup finds it.
+        await page.InvokeAsync(() => page.Find("#zipCode").ChangeAsync("9876 ZX"));
+        page.WaitForAssertion(() => Assert.True(page.Find("button[type=submit]").HasAttribute("disabled")));
+        await page.InvokeAsync(() => page.Find("#number").ChangeAsync("12"));
+        page.WaitForAssertion(() => Assert.Equal("Nieuwhaven", page.Find("#town").GetAttribute("value")));
+        Assert.Equal("Havenkade 12", page.Find("#address1").GetAttribute("value"));
+        Assert.False(page.Find("button[type=submit]").HasAttribute("disabled"));
+
+        await page.InvokeAsync(() => page.Find("#name").ChangeAsync("De Gouden Lepel BV"));
+        await page.InvokeAsync(() => page.Find("form").SubmitAsync());
+        var customer = Store.Customers.Single(c => c.Id == 1);
+        Assert.Equal(("De Gouden Lepel BV", "Havenkade 12", "9876 ZX"), (customer.Name, customer.Addresses!.Single().Address1, customer.Addresses!.Single().ZipCode));
+
+        // Extra klant koppelen: a wrong code alerts, a right one links and reloads.
+        await page.InvokeAsync(() => page.FindAll("button").Single(b => b.TextContent == "Extra klant koppelen").ClickAsync(new()));
+        Assert.Equal("addCustomerModal", OpenModal.Invocations.Single().Arguments[0]);
+        await page.InvokeAsync(() => page.Find("#addCustomerModal input").InputAsync("fout"));
+        await page.InvokeAsync(() => page.Find("#addCustomerModal .btn-primary").ClickAsync(new()));
+        Assert.Equal("De code is helaas niet geldig.", Alert.Invocations.Single().Arguments[0]);
+        await page.InvokeAsync(() => page.Find("#addCustomerModal input").InputAsync("hoek01"));
+        await page.InvokeAsync(() => page.Find("#addCustomerModal .btn-primary").ClickAsync(new()));
+        Assert.Single(Reload.Invocations);
+        Assert.Equal(new[] { 1, 3 }, Store.Users.Single(u => u.Name == "jan").CustomerIds);
+    }
+
+    [Fact]
+    public async Task Job10_Orders()
+    {
+        await SignInAsync("jan");
+        var placed = await Client.PlaceCompleteOrderAsync(new CompleteOrderModel
+        {
+            Lines = new[] { new CartLineModel { ItemId = 109, Pieces = 6, Quantity = 6, Unit = "pak", DeliveryDate = DateTime.Today.AddDays(2) } }
+        }, false);
+
+        var page = Render<Pages.Account.Orders>();
+        page.WaitForAssertion(() => Assert.Equal(3, page.FindAll("h6").Count));
+        Assert.EndsWith("Bestelnummer " + placed.Single().Key, page.FindAll("h6")[0].TextContent);
+        Assert.Equal("20 november 2026 | Bestelnummer VO000001", page.FindAll("h6")[2].TextContent);
+        Assert.Contains("€ 6,60", page.Find("section").TextContent);
+    }
+
+    [Fact]
+    public async Task Job11_Invoices()
+    {
+        await SignInAsync("jan");
+        var page = Render<Pages.Account.Invoices>();
+        page.WaitForAssertion(() => Assert.Equal("30 november 2026 | Factuurnummer F2026-0101", page.Find("h6").TextContent));
+        Assert.Single(page.FindAll("h6"));
+        Assert.Contains("€ 19,75", page.Find("section").TextContent);
+    }
+
+    [Fact]
+    public async Task Job12_Contact()
+    {
+        await SignInAsync("jan");
+        var page = Render<Contact>();
+        await page.InvokeAsync(() => page.Find("input[placeholder='Je naam']").ChangeAsync("Jan"));
+        await page.InvokeAsync(() => page.Find("input[placeholder='Je emailadres']").ChangeAsync("geen adres"));
+        await page.InvokeAsync(() => page.Find("textarea").ChangeAsync("Kunnen jullie ook op zondag leveren?"));
+        Assert.True(page.Find("button[type=submit]").HasAttribute("disabled"));
+
+        await page.InvokeAsync(() => page.Find("input[placeholder='Je emailadres']").ChangeAsync("jan@example.com"));
+        Assert.False(page.Find("button[type=submit]").HasAttribute("disabled"));
+        await page.InvokeAsync(() => page.Find("form").SubmitAsync());
+        Assert.Contains("Je bericht is verzonden.", page.Markup);
+    }
+
+    [Fact]
+    public async Task Job13_SwitchAccount()
+    {
+        await SignInAsync("petra");
+        var header = Render(b =>
+        {
+            b.OpenComponent<AccountSwitch>(0);
+            b.CloseComponent();
+            b.OpenComponent<CatalogMenu>(1);
+            b.CloseComponent();
+        });
+        header.WaitForAssertion(() => Assert.Equal("Restaurant De Gouden Lepel", header.Find(".dropdown-toggle").TextContent));
+        header.WaitForAssertion(() => Assert.Contains("Weekbestelling", header.Markup));
+        Assert.Empty(Navigation.History);
+
+        await header.InvokeAsync(() => header.FindAll(".account-switch button").Single(b => b.TextContent == "Hotel Zeezicht").ClickAsync(new()));
+        Assert.EndsWith("/bestellen", Navigation.History.Single().Uri);
+        header.WaitForAssertion(() => Assert.Contains("Ontbijt", header.Markup));
+        Assert.DoesNotContain("Weekbestelling", header.Markup);
+        Assert.Equal(2, (await Client.GetUserInfoAsync()).CustomerId);
+    }
+
+    [Fact]
+    public async Task Job14_LinkAnAccount()
+    {
+        await SignInAsync("nieuw");
+        var layout = Render<MainLayout>(p => p.Add(l => l.Body, b => b.AddContent(0, "De winkel")));
+        layout.WaitForAssertion(() => Assert.Contains("Account koppelen", layout.Markup));
+        Assert.DoesNotContain("De winkel", layout.Markup);
+
+        await layout.InvokeAsync(() => layout.Find("main input").InputAsync("fout"));
+        await layout.InvokeAsync(() => layout.Find("main button").ClickAsync(new()));
+        Assert.Equal("De code is helaas niet geldig.", Alert.Invocations.Single().Arguments[0]);
+        Assert.Empty(Reload.Invocations);
+
+        await layout.InvokeAsync(() => layout.Find("main input").InputAsync("hoek01"));
+        await layout.InvokeAsync(() => layout.Find("main button").ClickAsync(new()));
+        Assert.Single(Reload.Invocations);
+        Assert.Equal(new[] { 3 }, Store.Users.Single(u => u.Name == "nieuw").CustomerIds);
+    }
+
+    private IRenderedComponent<CatalogItem> RenderItem(int itemId, string itemName) => Render<CatalogItem>(p => p
+        .Add(c => c.CategoryId, 11).Add(c => c.CategoryName, "groente").Add(c => c.ItemId, itemId).Add(c => c.ItemName, itemName));
+
+    private IRenderedComponent<FavoritesList> RenderList(int listId) =>
+        Render<FavoritesList>(p => p.Add(l => l.ListId, listId).Add(l => l.ListName, "lijst"));
+
+    private static AngleSharp.Dom.IElement? Row(IRenderedComponent<FavoritesList> list, string name) =>
+        list.FindAll(".catalog .row.mb-2").SingleOrDefault(r => r.Children[0].TextContent == name);
 }

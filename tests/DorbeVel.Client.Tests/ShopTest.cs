@@ -77,7 +77,7 @@ public abstract class ShopTest : BunitContext
 
     protected ShopStore Store => Server.Services.GetRequiredService<ShopStore>();
 
-    protected CartService Cart => Services.GetRequiredService<CartService>();
+    protected CartService CartService => Services.GetRequiredService<CartService>();
 
     protected WeegbaasShopClient Client => Services.GetRequiredService<WeegbaasShopClient>();
 
