@@ -165,6 +165,7 @@ public class JobTests : ShopTest
         list.WaitForAssertion(() => Assert.Equal(
             new[] { "Groente & Fruit / Groente", "Vlees & Vis / Vlees" },
             list.FindAll(".catalog div.mt-4.mb-2").Select(g => g.TextContent)));
+        Assert.DoesNotContain("Bestellijst verwijderen", list.Markup);
 
         // Artikelen toevoegen: an item from a chosen category.
         await list.InvokeAsync(() => list.FindAll("a").Single(a => a.TextContent.Contains("Artikelen toevoegen")).ClickAsync(new()));
@@ -394,13 +395,4 @@ public class JobTests : ShopTest
         Assert.Single(Reload.Invocations);
         Assert.Equal(new[] { 3 }, Store.Users.Single(u => u.Name == "nieuw").CustomerIds);
     }
-
-    private IRenderedComponent<CatalogItem> RenderItem(int itemId, string itemName) => Render<CatalogItem>(p => p
-        .Add(c => c.CategoryId, 11).Add(c => c.CategoryName, "groente").Add(c => c.ItemId, itemId).Add(c => c.ItemName, itemName));
-
-    private IRenderedComponent<FavoritesList> RenderList(int listId) =>
-        Render<FavoritesList>(p => p.Add(l => l.ListId, listId).Add(l => l.ListName, "lijst"));
-
-    private static AngleSharp.Dom.IElement? Row(IRenderedComponent<FavoritesList> list, string name) =>
-        list.FindAll(".catalog .row.mb-2").SingleOrDefault(r => r.Children[0].TextContent == name);
 }

@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using DorbeVel.Client.Pages;
 using ShopServer;
 using Weegbaas.Food.Shop.Client;
 
@@ -109,6 +110,15 @@ public abstract class ShopTest : BunitContext
             .GetMethod("NotifyAuthenticationStateChanged", BindingFlags.NonPublic | BindingFlags.Instance)!
             .Invoke(provider, new object[] { provider.GetAuthenticationStateAsync() });
     }
+
+    protected IRenderedComponent<CatalogItem> RenderItem(int itemId, string itemName) => Render<CatalogItem>(p => p
+        .Add(c => c.CategoryId, 11).Add(c => c.CategoryName, "groente").Add(c => c.ItemId, itemId).Add(c => c.ItemName, itemName));
+
+    protected IRenderedComponent<FavoritesList> RenderList(int listId) =>
+        Render<FavoritesList>(p => p.Add(l => l.ListId, listId).Add(l => l.ListName, "lijst"));
+
+    protected static AngleSharp.Dom.IElement? Row(IRenderedComponent<FavoritesList> list, string name) =>
+        list.FindAll(".catalog .row.mb-2").SingleOrDefault(r => r.Children[0].TextContent == name);
 
     protected override void Dispose(bool disposing)
     {
