@@ -160,12 +160,12 @@ public class ShopStore
     public FavoritesRecord AddList(CustomerRecord customer, ShopFavoritesModel model)
     {
         var list = new FavoritesRecord { Id = Lists.Select(l => l.Id).DefaultIfEmpty().Max() + 1, CustomerId = customer.Id, Name = model.Name.Trim() };
+        Lists.Add(list);
         foreach (var itemId in model.Items)
         {
             SaveLine(list, new ShopFavoritesBindingModel { Action = ItemAction.Add, ItemId = itemId });
         }
 
-        Lists.Add(list);
         return list;
     }
 
@@ -211,7 +211,7 @@ public class ShopStore
             return true;
         }
 
-        var nextId = Lists.SelectMany(l => l.Lines).Concat(list.Lines).Select(l => l.Id ?? 0).DefaultIfEmpty().Max() + 1;
+        var nextId = Lists.SelectMany(l => l.Lines).Select(l => l.Id ?? 0).DefaultIfEmpty().Max() + 1;
         list.Lines.Add(new ShopFavoritesBindingModel { Action = model.Action, Id = nextId, ItemId = model.ItemId, Unit = model.Unit, UnitWeight = model.UnitWeight });
         return true;
     }
