@@ -231,7 +231,11 @@ public class JobTests : ShopTest
     public async Task Job07_CartAndOrdering()
     {
         await SignInAsync("jan");
-        await CartService.AddAsync(new ShopCartView { Id = Guid.NewGuid(), ItemId = 102, ItemName = "Komkommer", ItemNumber = "1002", Pieces = 10, Quantity = 10, Unit = "stuk", UnitPrice = 0.79m });
+        // The tomatoes' first delivery is made no delivery day of jan's: their group must take the
+        // first day offered after it.
+        var firstDelivery = new ShopItemView(Store.Items.Single(i => i.Id == 101)).FirstDelivery!.Value;
+        Store.Customers[0].DeliveryDays.RemoveAll(d => d.Day == firstDelivery.DayOfWeek);
+        await CartService.AddAsync(new ShopCartView { Id = Guid.NewGuid(), ItemId = 101, ItemName = "Trostomaten", ItemNumber = "1001", Pieces = 3, UnitWeight = 0.4m, Quantity = 1.2m, Unit = "kg", UnitPrice = 3.95m });
         await CartService.AddAsync(new ShopCartView { Id = Guid.NewGuid(), ItemId = 104, ItemName = "Verse basilicum", ItemNumber = "1004", Pieces = 2, Quantity = 2, Unit = "stuk", UnitPrice = 1.25m });
         // The customer comes from the catalogue, which has loaded the shared user info.
         await Services.GetRequiredService<SharedDataService>().GetUserInfoAsync();
@@ -243,7 +247,8 @@ public class JobTests : ShopTest
         layout.WaitForElement(".cart-box");
         layout.WaitForAssertion(() => Assert.Equal("2", layout.Find("header .d-md-flex .cart div").TextContent));
 
-        await layout.InvokeAsync(() => layout.FindAll(".cart-box a.link-icon")[1].ClickAsync(new()));
+        // Lines with no first delivery are grouped first.
+        await layout.InvokeAsync(() => layout.FindAll(".cart-box a.link-icon")[0].ClickAsync(new()));
         Assert.Equal("1", layout.Find("header .d-md-flex .cart div").TextContent);
         Assert.DoesNotContain("Verse basilicum", layout.Find(".cart-box").TextContent);
 
@@ -253,12 +258,15 @@ public class JobTests : ShopTest
         Assert.Single(await CartService.GetCartAsync());
 
         await layout.InvokeAsync(() => layout.Find(".cart-box input.w-100:not([type])").ChangeAsync("Graag voor acht uur"));
+        var offered = layout.FindAll(".cart-box option[value]").Select(o => DateTime.Parse(o.GetAttribute("value")!)).ToList();
         var date = DateTime.Parse(layout.Find(".cart-box select option:checked").GetAttribute("value")!);
+        Assert.DoesNotContain(firstDelivery, offered);
+        Assert.Equal(offered.First(d => d >= firstDelivery), date);
         await layout.InvokeAsync(() => layout.Find("form").SubmitAsync());
 
         var order = Store.Orders.Last();
         Assert.Equal((1, date, "Graag voor acht uur"), (order.CustomerId, order.DeliveryDate, order.Comments));
-        Assert.Equal(("Komkommer", 10m, 7.90m), (order.Lines.Single().Name, order.Lines.Single().QuantityOrdered, order.Lines.Single().LinePrice));
+        Assert.Equal(("Trostomaten", 1.2m, 4.74m), (order.Lines.Single().Name, order.Lines.Single().QuantityOrdered, order.Lines.Single().LinePrice));
         Assert.Empty(await CartService.GetCartAsync());
         Assert.Equal("0", layout.Find("header .d-md-flex .cart div").TextContent);
         Assert.EndsWith("/winkelwagen/bevestigd", Navigation.History.First().Uri);

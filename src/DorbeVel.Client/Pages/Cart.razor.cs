@@ -195,6 +195,7 @@ public sealed partial class Cart : ComponentBase
 				});
 				this.Models.Last().Items.AddRange(cart.Where(c => c.FirstDelivery == date));
 			}
+			SelectDates();
 		}
 		finally
 		{
