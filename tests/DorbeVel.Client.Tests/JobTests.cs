@@ -295,6 +295,8 @@ public class JobTests : ShopTest
         page.WaitForAssertion(() => Assert.Equal(("Restaurant De Gouden Lepel", "Marktweg 1"),
             (page.Find("#name").GetAttribute("value"), page.Find("#address1").GetAttribute("value"))));
         Assert.Equal("1", page.Find("#number").GetAttribute("value"));
+        // Loading starts a lookup for the stored postcode; "Opslaan" stays disabled until it answers.
+        page.WaitForAssertion(() => Assert.False(page.Find("button[type=submit]").HasAttribute("disabled")));
 
         // Another postcode clears the number: the form is invalid until the lookup finds it.
         await page.InvokeAsync(() => page.Find("#zipCode").ChangeAsync("9876 ZX"));
