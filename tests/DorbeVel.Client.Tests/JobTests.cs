@@ -47,8 +47,8 @@ public class JobTests : ShopTest
             new[] { "Groente & Fruit", "Vlees & Vis", "Zuivel", "Broodjes" },
             catalog.FindAll(".category-list .name").Select(n => n.TextContent)));
         Assert.Contains("Weekbestelling", catalog.Find(".d-lg-none.row").TextContent);
-        // The menu lists every category once, under its parent.
-        Assert.Single(catalog.FindAll("aside a[href='/bestellen/22/vis']"));
+        // The menu loads its categories by itself; it lists every category once, under its parent.
+        catalog.WaitForAssertion(() => Assert.Single(catalog.FindAll("aside a[href='/bestellen/22/vis']")));
 
         catalog.Render(p => p.Add(c => c.CategoryId, 2).Add(c => c.CategoryName, "vlees-vis"));
         catalog.WaitForAssertion(() => Assert.Equal(
