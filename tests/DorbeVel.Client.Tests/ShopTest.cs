@@ -4,6 +4,7 @@ using DorbeVel.Client.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.Mvc.Testing.Handlers;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -31,7 +32,7 @@ public abstract class ShopTest : BunitContext
         SharedDataService.ImpersonatedCustomer = null;
         ResetAuthentication();
 
-        Http = Server.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        Http = Server.CreateDefaultClient(new Uri("http://localhost"), new CookieContainerHandler(), new FetchHandler());
         Services.AddSingleton(Http);
         Services.AddScoped<WeegbaasShopClient>();
         Services.AddScoped<SharedDataService>();
@@ -119,6 +120,28 @@ public abstract class ShopTest : BunitContext
 
     protected static AngleSharp.Dom.IElement? Row(IRenderedComponent<FavoritesList> list, string name) =>
         list.FindAll(".catalog .row.mb-2").SingleOrDefault(r => r.Children[0].TextContent == name);
+
+    /// <summary>
+    /// A browser's fetch never answers on the same turn: the page renders, and runs its
+    /// after-render work, before an answer is read. The in-process server can answer at once, so
+    /// each answer is handed back on a later turn of the caller's renderer.
+    /// </summary>
+    private sealed class FetchHandler : DelegatingHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            var caller = SynchronizationContext.Current;
+            var response = await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
+            if (caller is not null)
+            {
+                var later = new TaskCompletionSource();
+                caller.Post(_ => later.SetResult(), null);
+                await later.Task.ConfigureAwait(false);
+            }
+
+            return response;
+        }
+    }
 
     protected override void Dispose(bool disposing)
     {
