@@ -71,7 +71,8 @@ public class JobTests : ShopTest
     {
         await SignInAsync("jan");
         var catalog = Render<Catalog>();
-        catalog.WaitForElement("input[title=Zoekopdracht]");
+        // The page's own first load ends, with its category list, before a search is made.
+        catalog.WaitForElement(".category-list");
         await catalog.InvokeAsync(() => catalog.Find("input[title=Zoekopdracht]").ChangeAsync("   "));
         await catalog.InvokeAsync(() => catalog.Find("aside form").SubmitAsync());
         Assert.Empty(Navigation.History);
