@@ -113,10 +113,14 @@ public sealed partial class CatalogMenu : IDisposable
         }
         finally
         {
-            Semaphore.Release();
+            // Once disposed, the semaphore is gone and the component is not rendered again.
+            if (!Disposing)
+            {
+                Semaphore.Release();
 
-            // Needed because this can run from the event handler, outside the normal render cycle.
-            StateHasChanged();
+                // Needed because this can run from the event handler, outside the normal render cycle.
+                StateHasChanged();
+            }
         }
     }
 
@@ -177,8 +181,9 @@ public sealed partial class CatalogMenu : IDisposable
             return;
         }
 
-        // The query is URL-encoded so slashes or spaces stay within one route segment.
-        NavigationManager.NavigateTo("/bestellen/zoek/" + WebUtility.UrlEncode(Model.Query));
+        // The query is escaped as a path segment (a space as %20, not +), so slashes or spaces stay
+        // within one route segment and the route gives back the query as typed.
+        NavigationManager.NavigateTo("/bestellen/zoek/" + Uri.EscapeDataString(Model.Query));
     }
 
     private async Task ToggleMenuAsync()
