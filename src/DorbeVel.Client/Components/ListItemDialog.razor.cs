@@ -52,12 +52,13 @@ public partial class ListItemDialog
             return;
 
         State = ViewState.Busy;
+        decimal? enteredWeight = Model.UnitWeight;
 
         try
         {
             // Only a positive weight is converted, from grams as entered to kilograms, by dividing
             // by 1000. A null or zero weight is sent unchanged. The division changes Model itself,
-            // which is also handed to OnSaved.
+            // which is also handed to OnSaved; a failed save gives the grams back for a retry.
             if (Model.UnitWeight.HasValue && Model.UnitWeight > 0)
                 Model.UnitWeight /= factorGrToKg;
 
@@ -70,7 +71,8 @@ public partial class ListItemDialog
         }
         catch (Exception exception)
         {
-            // On failure the modal stays open and OnSaved is not raised.
+            // On failure the modal stays open, with the weight as entered, and OnSaved is not raised.
+            Model.UnitWeight = enteredWeight;
             Logger.LogError(exception, "Failed to save item to favorites list.");
         }
         finally
