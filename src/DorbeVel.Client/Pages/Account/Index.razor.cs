@@ -263,10 +263,9 @@ namespace DorbeVel.Client.Pages.Account
 
                 if (userInfo.Customer is not null)
                 {
-                    // Prefer the single invoice address, and otherwise the only address.
-                    // SingleOrDefault throws when more than one address matches, and the rest of
-                    // the load then ends in the catch below.
-                    var address = userInfo.Customer.Addresses?.SingleOrDefault(a => a.Type == AddressType.Invoice) ?? userInfo.Customer.Addresses?.SingleOrDefault();
+                    // Prefer the invoice address, and otherwise the first address, so a customer
+                    // with several addresses still gets the rest of the form filled.
+                    var address = userInfo.Customer.Addresses?.FirstOrDefault(a => a.Type == AddressType.Invoice) ?? userInfo.Customer.Addresses?.FirstOrDefault();
 
                     if (address is not null)
                     {
@@ -283,13 +282,13 @@ namespace DorbeVel.Client.Pages.Account
                         Model.ZipCode = address.ZipCode;
                         // The house number is taken as the last space-separated word of Address1.
                         // For example, "Kerkstraat 12" gives "12". If Address1 is empty or only
-                        // spaces, Last() throws, and the catch below skips Email, Name, Phone and
-                        // VatNumber.
-                        Model.Number = address.Address1?.Split(' ', StringSplitOptions.RemoveEmptyEntries).Last();
+                        // spaces, there is no number and the house number stays empty.
+                        Model.Number = address.Address1?.Split(' ', StringSplitOptions.RemoveEmptyEntries).LastOrDefault();
                     }
 
                     Model.Email = userInfo.Customer.Email;
                     Model.Name = userInfo.Customer.Name;
+                    Model.Newsletter = userInfo.Customer.Newsletter;
                     Model.Phone = userInfo.Customer.Phone;
                     Model.VatNumber = userInfo.Customer.VatNumber;
                 }
@@ -439,8 +438,8 @@ namespace DorbeVel.Client.Pages.Account
             }
             catch (Exception exception)
             {
-                // Save errors are only logged, and the user gets no message.
                 Logger.LogError(exception, "An error occurred saving customer record.");
+                await JSRuntime.InvokeVoidAsync("alert", "Er is helaas iets fout gegaan.").ConfigureAwait(true);
             }
             finally
             {
