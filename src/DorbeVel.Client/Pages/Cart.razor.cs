@@ -189,13 +189,19 @@ public sealed partial class Cart : ComponentBase
 			// sort first.
 			foreach (DateTime? date in cart.Select(c => c.FirstDelivery).Distinct().OrderBy(x => x))
 			{
+				// With no date offered yet the group gets none, so the order waits for a date.
 				this.Models.Add(new ShopCartModel
 				{
-					Date = date ?? Dates.FirstOrDefault()
+					Date = date ?? (Dates.Any() ? Dates[0] : null)
 				});
 				this.Models.Last().Items.AddRange(cart.Where(c => c.FirstDelivery == date));
 			}
 			SelectDates();
+		}
+		catch (Exception ex)
+		{
+			Logger.LogError(ex, "Failed to load cart.");
+			await JSRuntime.InvokeVoidAsync("alert", "Er is een fout opgetreden.").ConfigureAwait(true);
 		}
 		finally
 		{
