@@ -127,8 +127,8 @@ public sealed class Catalog : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Runs as an async void handler for every BindingList change, so exceptions escaping it are
-    /// not observed by any caller. Only ItemChanged passes, so the Clear (Reset) and Add
+    /// Runs as an async void handler for every BindingList change, so cart failures are caught and
+    /// logged here; nothing else would observe them. Only ItemChanged passes, so the Clear (Reset) and Add
     /// (ItemAdded) calls in LoadItemsAsync never touch the cart.
     /// </summary>
     private async void HandleItemsChanged(object sender, ListChangedEventArgs e)
@@ -149,9 +149,16 @@ public sealed class Catalog : ComponentBase, IDisposable
         {
             if (item.CartId.HasValue)
             {
-                await this.CartService.RemoveAsync(item.CartId.Value).ConfigureAwait(true);
-                // Cleared so that a later positive quantity adds a new cart entry.
-                item.CartId = null;
+                try
+                {
+                    await this.CartService.RemoveAsync(item.CartId.Value).ConfigureAwait(true);
+                    // Cleared so that a later positive quantity adds a new cart entry.
+                    item.CartId = null;
+                }
+                catch (Exception ex)
+                {
+                    this.Logger.LogError(ex, "Failed to remove item from cart.");
+                }
             }
 
             return;

@@ -130,6 +130,7 @@ public sealed partial class FavoritesList : ComponentBase, IDisposable
             // The whole list is reloaded after an add so the new row carries the binding id the
             // server gave it.
             IEnumerable<ShopItem> items = await WeegbaasShopClient.GetItemsInMenuAsync( ListId.Value );
+            await LoadCartAsync();
             Load( items );
         }
         catch ( Exception ex )
@@ -181,8 +182,8 @@ public sealed partial class FavoritesList : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Async void because it is an event handler; exceptions thrown before the try block are not
-    /// observed by any caller.
+    /// Async void because it is an event handler, so cart failures are caught and logged here;
+    /// nothing else would observe them.
     /// </summary>
     private async void HandleItemsChanged ( object? _, ListChangedEventArgs e )
     {
@@ -203,8 +204,15 @@ public sealed partial class FavoritesList : ComponentBase, IDisposable
         {
             if ( item.CartId is not null )
             {
-                await CartService.RemoveAsync( item.CartId.Value ).ConfigureAwait( true );
-                item.CartId = null;
+                try
+                {
+                    await CartService.RemoveAsync( item.CartId.Value ).ConfigureAwait( true );
+                    item.CartId = null;
+                }
+                catch ( Exception ex )
+                {
+                    Logger.LogError( ex, "Failed to remove item from cart." );
+                }
             }
 
             return;
@@ -335,6 +343,7 @@ public sealed partial class FavoritesList : ComponentBase, IDisposable
         try
         {
             IEnumerable<ShopCartView> cart = await CartService.GetCartAsync().ConfigureAwait( true );
+            Cart.Clear();
             Cart.AddRange( cart );
         }
         catch ( Exception ex )
@@ -345,15 +354,26 @@ public sealed partial class FavoritesList : ComponentBase, IDisposable
 
     private async Task LoadItemsAsync ()
     {
+        int categoryId = SelectedCategoryId;
         CategoryItems.Clear();
         State = ViewState.Busy;
 
         try
         {
             IEnumerable<ShopItem> items = await WeegbaasShopClient.GetItemsInCategoryAsync(
-                SelectedCategoryId );
+                categoryId );
             
-            CategoryItems.AddRange( items );
+            // A load overtaken by the choice of another category is dropped, and the list is
+            // replaced whole, so the items of two categories never mix.
+            if ( categoryId == SelectedCategoryId )
+            {
+                CategoryItems.Clear();
+                CategoryItems.AddRange( items );
+            }
+        }
+        catch ( Exception ex )
+        {
+            Logger.LogError( ex, "Failed to load items of category {CategoryId}.", categoryId );
         }
         finally
         {
@@ -367,8 +387,8 @@ public sealed partial class FavoritesList : ComponentBase, IDisposable
     {
         if ( firstRender )
         {
-            // The cart is loaded only after the first render, so Load in OnParametersSetAsync may
-            // run before Cart holds anything and then finds no matches.
+            // The cart is loaded after the first render too; Load's callers load it again right
+            // before it, so rows are always matched to the cart as it is then.
             await LoadCartAsync().ConfigureAwait( true );
         }
     }
@@ -418,6 +438,7 @@ public sealed partial class FavoritesList : ComponentBase, IDisposable
                     itemsInList = await WeegbaasShopClient.GetInventoryAsync();
                 }
 
+                await LoadCartAsync().ConfigureAwait( true );
                 Load( itemsInList );
             }
             catch ( Exception ex )
