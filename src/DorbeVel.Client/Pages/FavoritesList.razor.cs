@@ -82,9 +82,9 @@ public sealed partial class FavoritesList : ComponentBase, IDisposable
                 // Ids of 0 or less never trigger a load.
                 if ( value > 0 )
                 {
-                    // Runs without being awaited; LoadItemsAsync calls StateHasChanged itself once
-                    // the items are in.
-                    _ = Task.Run( LoadItemsAsync );
+                    // Runs without being awaited, on the renderer's context like the rest of the
+                    // page; LoadItemsAsync calls StateHasChanged itself once the items are in.
+                    _ = InvokeAsync( LoadItemsAsync );
                 }
             }
         }
