@@ -80,6 +80,10 @@ public class JobTests : ShopTest
         await catalog.InvokeAsync(() => catalog.Find("input[title=Zoekopdracht]").ChangeAsync("tomaten"));
         await catalog.InvokeAsync(() => catalog.Find("aside form").SubmitAsync());
         Assert.EndsWith("/bestellen/zoek/tomaten", Navigation.History.First().Uri);
+        // A space goes into the route as %20, which the route gives back as a space (a + stays a +).
+        await catalog.InvokeAsync(() => catalog.Find("input[title=Zoekopdracht]").ChangeAsync("verse basilicum"));
+        await catalog.InvokeAsync(() => catalog.Find("aside form").SubmitAsync());
+        Assert.EndsWith("/bestellen/zoek/verse%20basilicum", Navigation.History.First().Uri);
 
         catalog.Render(p => p.Add(c => c.Query, "tomaten"));
         catalog.WaitForAssertion(() => Assert.Equal("Trostomaten", catalog.Find(".items .name").TextContent));
@@ -141,6 +145,10 @@ public class JobTests : ShopTest
 
         page.WaitForElement("#list");
         await page.InvokeAsync(() => page.Find("#list").ChangeAsync("2"));
+        // A save that fails leaves the dialog open; saving again saves the portion as entered.
+        (await Http.GetAsync("/account/logout")).Dispose();
+        await page.InvokeAsync(() => page.Find("#addToListModal form").SubmitAsync());
+        await SignInAsync("jan");
         await page.InvokeAsync(() => page.Find("#addToListModal form").SubmitAsync());
 
         var line = Store.Lists.Single(l => l.Id == 2).Lines.Last();
@@ -168,21 +176,26 @@ public class JobTests : ShopTest
             list.FindAll(".catalog div.mt-4.mb-2").Select(g => g.TextContent)));
         Assert.DoesNotContain("Bestellijst verwijderen", list.Markup);
 
-        // Artikelen toevoegen: an item from a chosen category.
+        await list.InvokeAsync(() => Row(list, "Komkommer").QuerySelector("input[title=Aantal]")!.ChangeAsync("2"));
+        list.WaitForAssertion(() => Assert.Single(CartService.GetCartAsync().Result));
+
+        // Artikelen toevoegen: an item from a chosen category; the category chosen last is shown.
         await list.InvokeAsync(() => list.FindAll("a").Single(a => a.TextContent.Contains("Artikelen toevoegen")).ClickAsync(new()));
         Assert.Equal("addManyToListModal", OpenModal.Invocations.Last().Arguments[0]);
-        await list.InvokeAsync(() => list.Find("#itemgroup").ChangeAsync("3"));
-        // The items load on Task.Run, whose StateHasChanged is refused off the renderer's thread
-        // here (the browser has only one), so the test renders again until they are in.
-        for (var i = 0; i < 50 && !list.Find("#addManyToListModal").TextContent.Contains("Jonge kaas"); i++)
+        await list.InvokeAsync(async () =>
         {
-            list.Render();
-            await Task.Delay(200);
-        }
+            await list.Find("#itemgroup").ChangeAsync("11");
+            await list.Find("#itemgroup").ChangeAsync("3");
+        });
+        list.WaitForAssertion(() => Assert.Contains("Jonge kaas", list.Find("#addManyToListModal").TextContent));
 
         await list.InvokeAsync(() => list.FindAll("#addManyToListModal .pt-1").Single(r => r.TextContent.Contains("Jonge kaas")).QuerySelector("a")!.ClickAsync(new()));
         list.WaitForAssertion(() => Assert.NotNull(Row(list, "Jonge kaas")));
         Assert.Contains(Store.Lists[0].Lines, l => l.ItemId == 108);
+        // Both category loads have answered by now; the first one chosen left nothing behind.
+        Assert.DoesNotContain("Trostomaten", list.Find("#addManyToListModal").TextContent);
+        // The rebuilt rows keep the line already in the cart.
+        Assert.Equal("2", Row(list, "Komkommer")!.QuerySelector("input[title=Aantal]")!.GetAttribute("value"));
 
         // The unit select, the portion through the edit dialog, and deleting a row.
         await list.InvokeAsync(() => Row(list, "Kipfilet").QuerySelector("select")!.ChangeAsync("stuk"));
@@ -226,6 +239,22 @@ public class JobTests : ShopTest
 
         await again.InvokeAsync(() => Row(again, "Trostomaten").QuerySelector("input[title=Aantal]")!.ChangeAsync(""));
         again.WaitForAssertion(() => Assert.Empty(CartService.GetCartAsync().Result));
+
+        // The same page opened at the assortment shows the line just put in the cart.
+        await again.InvokeAsync(() => Row(again, "Komkommer").QuerySelector("input[title=Aantal]")!.ChangeAsync("2"));
+        again.WaitForAssertion(() => Assert.Single(CartService.GetCartAsync().Result));
+        again.Render(p => p.Add(l => l.ListId, 0));
+        again.WaitForAssertion(() => Assert.Equal("2", Row(again, "Komkommer")?.QuerySelector("input[title=Aantal]")!.GetAttribute("value")));
+
+        // A removal the browser's storage refuses keeps the line, and no error escapes the page.
+        var escaped = new List<object>();
+        typeof(Dispatcher).GetEvent("UnhandledException", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .GetAddMethod(true)!.Invoke(Renderer.Dispatcher, new object[] { new UnhandledExceptionEventHandler((_, e) => escaped.Add(e.ExceptionObject)) });
+        JSInterop.SetupVoid("localStorage.setItem", _ => true).SetException(new Microsoft.JSInterop.JSException("De opslag is vol."));
+        await again.InvokeAsync(() => Row(again, "Komkommer").QuerySelector("input[title=Aantal]")!.ChangeAsync(""));
+        await again.InvokeAsync(() => { });
+        Assert.Empty(escaped);
+        Assert.Single(await CartService.GetCartAsync());
     }
 
     [Fact]
@@ -271,6 +300,13 @@ public class JobTests : ShopTest
         Assert.Empty(await CartService.GetCartAsync());
         Assert.Equal("0", layout.Find("header .d-md-flex .cart div").TextContent);
         Assert.EndsWith("/winkelwagen/bevestigd", Navigation.History.First().Uri);
+
+        // A cart whose items the shop does not answer for says so.
+        await layout.InvokeAsync(() => CartService.AddAsync(new ShopCartView { Id = Guid.NewGuid(), ItemId = 104, ItemName = "Verse basilicum", Pieces = 1, Quantity = 1, Unit = "stuk" }));
+        (await Http.GetAsync("/account/logout")).Dispose();
+        var failed = Render<Pages.Cart>();
+        failed.WaitForAssertion(() => Assert.Equal("Er is een fout opgetreden.", Alert.Invocations.Single().Arguments[0]));
+        Assert.Contains("Je winkelwagen is nog leeg.", failed.Markup);
     }
 
     [Fact]
@@ -292,6 +328,13 @@ public class JobTests : ShopTest
     public async Task Job09_AccountDetails()
     {
         await SignInAsync("jan");
+        // Two addresses, neither the invoice address: the first is shown. The newsletter stays as set.
+        Store.Customers[0].Addresses = new List<AddressModel>
+        {
+            new() { Type = Weegbaas.Shared.Enums.AddressType.Delivery, Address1 = "Marktweg 1", ZipCode = "1234 AB", City = "Voorbeeldstad" },
+            new() { Type = Weegbaas.Shared.Enums.AddressType.Delivery, Address1 = "Duinpad 3", ZipCode = "2345 BD", City = "Zeedorp" }
+        };
+        Store.Customers[0].Newsletter = true;
         var page = Render<Pages.Account.Index>();
         page.WaitForAssertion(() => Assert.Equal(("Restaurant De Gouden Lepel", "Marktweg 1"),
             (page.Find("#name").GetAttribute("value"), page.Find("#address1").GetAttribute("value"))));
@@ -311,6 +354,7 @@ public class JobTests : ShopTest
         await page.InvokeAsync(() => page.Find("form").SubmitAsync());
         var customer = Store.Customers.Single(c => c.Id == 1);
         Assert.Equal(("De Gouden Lepel BV", "Havenkade 12", "9876 ZX"), (customer.Name, customer.Addresses!.Single().Address1, customer.Addresses!.Single().ZipCode));
+        Assert.True(customer.Newsletter);
 
         // Extra klant koppelen: a wrong code alerts, a right one links and reloads.
         await page.InvokeAsync(() => page.FindAll("button").Single(b => b.TextContent == "Extra klant koppelen").ClickAsync(new()));
@@ -386,6 +430,15 @@ public class JobTests : ShopTest
         header.WaitForAssertion(() => Assert.Contains("Ontbijt", header.Markup));
         Assert.DoesNotContain("Weekbestelling", header.Markup);
         Assert.Equal(2, (await Client.GetUserInfoAsync()).CustomerId);
+
+        // Switching back and leaving the page while a menu still loads the lists ends quietly.
+        await header.InvokeAsync(() => header.FindAll(".account-switch button").Single(b => b.TextContent == "Restaurant De Gouden Lepel").ClickAsync(new()));
+        var shared = Services.GetRequiredService<SharedDataService>();
+        Render<CatalogMenu>();
+        await DisposeComponentsAsync();
+        Assert.True(await Task.Run(() => SpinWait.SpinUntil(() => shared.Favorites is not null, DefaultWaitTimeout)));
+        await Renderer.Dispatcher.InvokeAsync(() => { });
+        Assert.False(Renderer.UnhandledException.IsCompleted);
     }
 
     [Fact]

@@ -139,6 +139,20 @@ public class PageRuleTests : ShopTest
     }
 
     [Fact]
+    public async Task Cart_GivesNoDateWhileNoneIsOffered()
+    {
+        await SignInAsync("jan");
+        Store.Customers[0].DeliveryDays.Clear();
+        await CartService.AddAsync(new ShopCartView { Id = Guid.NewGuid(), ItemId = 104, ItemName = "Verse basilicum", Pieces = 1, Quantity = 1, Unit = "stuk" });
+
+        // A line with no first delivery and no day to offer: nothing can be ordered yet.
+        var cart = Render<Pages.Cart>();
+        cart.WaitForElement(".cart-box select");
+        Assert.Empty(cart.FindAll(".cart-box option[value]"));
+        Assert.True(cart.Find("button[type=submit]").HasAttribute("disabled"));
+    }
+
+    [Fact]
     public async Task AccountSwitch_ChoosesTheFirstCustomerOrKeepsTheImpersonated()
     {
         await SignInAsync("beheerder");
