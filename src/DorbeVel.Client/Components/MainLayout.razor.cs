@@ -12,6 +12,8 @@ public sealed partial class MainLayout : IDisposable
     
     [Inject] private CartService CartService { get; set; } = default!;
 
+    [Inject] private ILogger<MainLayout> Logger { get; set; } = default!;
+
     private bool IsAccountSwitchEnabled { get; set; }
     private bool IsAuthenticated { get; set; }
     private bool IsCustomer { get; set; }
@@ -34,12 +36,19 @@ public sealed partial class MainLayout : IDisposable
     {
         if (firstRender)
         {
-            var items = await CartService.GetCartAsync()
-                .ConfigureAwait(true);
+            try
+            {
+                var items = await CartService.GetCartAsync()
+                    .ConfigureAwait(true);
 
-            Items = items.Count();
-            // A re-render is needed because after-render work does not trigger one by itself.
-            StateHasChanged();
+                Items = items.Count();
+                // A re-render is needed because after-render work does not trigger one by itself.
+                StateHasChanged();
+            }
+            catch (Exception ex)
+            {
+                Logger.LogError(ex, "Failed to load cart.");
+            }
         }
     }
 

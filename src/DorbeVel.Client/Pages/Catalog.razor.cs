@@ -217,8 +217,8 @@ public sealed class Catalog : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Also async void. The Disposing check after the delay keeps the page from loading favorites
-    /// or re-rendering once it has been disposed.
+    /// Also async void, so a failed load is caught and logged here. The Disposing check after the
+    /// delay keeps the page from loading favorites or re-rendering once it has been disposed.
     /// </summary>
     private async void HandleSwitchedCustomer(object sender, EventArgs e)
     {
@@ -226,7 +226,15 @@ public sealed class Catalog : ComponentBase, IDisposable
 
         if (!this.Disposing)
         {
-            await LoadFavoritesAsync().ConfigureAwait(true);
+            try
+            {
+                await LoadFavoritesAsync().ConfigureAwait(true);
+            }
+            catch (Exception ex)
+            {
+                this.Logger.LogError(ex, "Failed to load favorites.");
+            }
+
             StateHasChanged();
         }
     }
