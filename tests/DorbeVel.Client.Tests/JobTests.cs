@@ -247,9 +247,7 @@ public class JobTests : ShopTest
         again.WaitForAssertion(() => Assert.Equal("2", Row(again, "Komkommer")?.QuerySelector("input[title=Aantal]")!.GetAttribute("value")));
 
         // A removal the browser's storage refuses keeps the line, and no error escapes the page.
-        var escaped = new List<object>();
-        typeof(Dispatcher).GetEvent("UnhandledException", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-            .GetAddMethod(true)!.Invoke(Renderer.Dispatcher, new object[] { new UnhandledExceptionEventHandler((_, e) => escaped.Add(e.ExceptionObject)) });
+        var escaped = CatchEscapedErrors();
         JSInterop.SetupVoid("localStorage.setItem", _ => true).SetException(new Microsoft.JSInterop.JSException("De opslag is vol."));
         await again.InvokeAsync(() => Row(again, "Komkommer").QuerySelector("input[title=Aantal]")!.ChangeAsync(""));
         await again.InvokeAsync(() => { });
@@ -301,12 +299,16 @@ public class JobTests : ShopTest
         Assert.Equal("0", layout.Find("header .d-md-flex .cart div").TextContent);
         Assert.EndsWith("/winkelwagen/bevestigd", Navigation.History.First().Uri);
 
-        // A cart whose items the shop does not answer for says so.
-        await layout.InvokeAsync(() => CartService.AddAsync(new ShopCartView { Id = Guid.NewGuid(), ItemId = 104, ItemName = "Verse basilicum", Pieces = 1, Quantity = 1, Unit = "stuk" }));
-        (await Http.GetAsync("/account/logout")).Dispose();
-        var failed = Render<Pages.Cart>();
+        // A cart the browser's storage cannot give back: the page says so, and the header stays.
+        JSInterop.Setup<string?>("localStorage.getItem", _ => true).SetException(new Microsoft.JSInterop.JSException("De opslag is niet beschikbaar."));
+        var failed = Render<MainLayout>(p => p.Add(l => l.Body, b =>
+        {
+            b.OpenComponent<Pages.Cart>(0);
+            b.CloseComponent();
+        }));
         failed.WaitForAssertion(() => Assert.Equal("Er is een fout opgetreden.", Alert.Invocations.Single().Arguments[0]));
         Assert.Contains("Je winkelwagen is nog leeg.", failed.Markup);
+        Assert.False(Renderer.UnhandledException.IsCompleted);
     }
 
     [Fact]
@@ -439,6 +441,15 @@ public class JobTests : ShopTest
         Assert.True(await Task.Run(() => SpinWait.SpinUntil(() => shared.Favorites is not null, DefaultWaitTimeout)));
         await Renderer.Dispatcher.InvokeAsync(() => { });
         Assert.False(Renderer.UnhandledException.IsCompleted);
+
+        // A switch whose lists the shop does not answer for leaves the catalogue without lists.
+        var escaped = CatchEscapedErrors();
+        var catalog = Render<Catalog>();
+        catalog.WaitForAssertion(() => Assert.Contains("Weekbestelling", catalog.Find(".d-lg-none.row").TextContent));
+        (await Http.GetAsync("/account/logout")).Dispose();
+        await catalog.InvokeAsync(() => shared.Impersonate(Store.Customers[1]));
+        catalog.WaitForAssertion(() => Assert.Empty(catalog.FindAll(".d-lg-none.row")));
+        Assert.Empty(escaped);
     }
 
     [Fact]

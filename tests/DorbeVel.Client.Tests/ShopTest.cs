@@ -112,6 +112,18 @@ public abstract class ShopTest : BunitContext
             .Invoke(provider, new object[] { provider.GetAuthenticationStateAsync() });
     }
 
+    /// <summary>
+    /// Collects the errors that escape to the renderer's context, as an async void handler's do;
+    /// the browser ends the app on one.
+    /// </summary>
+    protected List<object> CatchEscapedErrors()
+    {
+        var escaped = new List<object>();
+        typeof(Microsoft.AspNetCore.Components.Dispatcher).GetEvent("UnhandledException", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .GetAddMethod(true)!.Invoke(Renderer.Dispatcher, new object[] { new UnhandledExceptionEventHandler((_, e) => escaped.Add(e.ExceptionObject)) });
+        return escaped;
+    }
+
     protected IRenderedComponent<CatalogItem> RenderItem(int itemId, string itemName) => Render<CatalogItem>(p => p
         .Add(c => c.CategoryId, 11).Add(c => c.CategoryName, "groente").Add(c => c.ItemId, itemId).Add(c => c.ItemName, itemName));
 
