@@ -128,8 +128,8 @@ public sealed class Catalog : ComponentBase, IDisposable
 
     /// <summary>
     /// Runs as an async void handler for every BindingList change, so cart failures are caught and
-    /// logged here; nothing else would observe them. Only ItemChanged passes, so the Clear (Reset) and Add
-    /// (ItemAdded) calls in LoadItemsAsync never touch the cart.
+    /// logged here; nothing else would observe them. Only ItemChanged passes, so the Clear (Reset)
+    /// and Add (ItemAdded) calls in LoadItemsAsync never touch the cart.
     /// </summary>
     private async void HandleItemsChanged(object sender, ListChangedEventArgs e)
     {

@@ -363,11 +363,10 @@ public sealed partial class FavoritesList : ComponentBase, IDisposable
             IEnumerable<ShopItem> items = await WeegbaasShopClient.GetItemsInCategoryAsync(
                 categoryId );
             
-            // A load overtaken by the choice of another category is dropped, and the list is
-            // replaced whole, so the items of two categories never mix.
+            // A load overtaken by the choice of another category is dropped, so the items of two
+            // categories never mix.
             if ( categoryId == SelectedCategoryId )
             {
-                CategoryItems.Clear();
                 CategoryItems.AddRange( items );
             }
         }
