@@ -434,8 +434,9 @@ public class JobTests : ShopTest
         Assert.Equal(2, (await Client.GetUserInfoAsync()).CustomerId);
 
         // Switching back and leaving the page while a menu still loads the lists ends quietly.
-        await header.InvokeAsync(() => header.FindAll(".account-switch button").Single(b => b.TextContent == "Restaurant De Gouden Lepel").ClickAsync(new()));
+        await DisposeComponentsAsync();
         var shared = Services.GetRequiredService<SharedDataService>();
+        await Renderer.Dispatcher.InvokeAsync(() => shared.Impersonate(Store.Customers[0]));
         Render<CatalogMenu>();
         await DisposeComponentsAsync();
         Assert.True(await Task.Run(() => SpinWait.SpinUntil(() => shared.Favorites is not null, DefaultWaitTimeout)));
