@@ -52,8 +52,8 @@ public sealed class AccountSwitch : ComponentBase
             }
             else
             {
-                Claim? customerClaims = authState.User.FindFirst("customer-id");
-                if (customerClaims is not null && int.TryParse(customerClaims.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out int customerId))
+                Claim? customerClaim = authState.User.FindFirst("customer-id");
+                if (customerClaim is not null && int.TryParse(customerClaim.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out int customerId))
                 {
                     // Goes through the setter, so the customer from the claim is impersonated
                     // unless the id equals the current value, which starts at 0.
@@ -79,40 +79,40 @@ public sealed class AccountSwitch : ComponentBase
         }
     }
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         if (Customers.Any())
         {
-            __builder.OpenElement(0, "div");
-            __builder.AddAttribute(1, "class", "dropdown");
-            __builder.OpenElement(2, "a");
-            __builder.AddAttribute(3, "class", "d-block header-nav dropdown-toggle");
-            __builder.AddAttribute(4, "href", "#");
-            __builder.AddAttribute(5, "role", "button");
-            __builder.AddAttribute(6, "data-bs-toggle", "dropdown");
-            __builder.AddAttribute(7, "aria-expanded", "false");
+            builder.OpenElement(0, "div");
+            builder.AddAttribute(1, "class", "dropdown");
+            builder.OpenElement(2, "a");
+            builder.AddAttribute(3, "class", "d-block header-nav dropdown-toggle");
+            builder.AddAttribute(4, "href", "#");
+            builder.AddAttribute(5, "role", "button");
+            builder.AddAttribute(6, "data-bs-toggle", "dropdown");
+            builder.AddAttribute(7, "aria-expanded", "false");
             // Shows this label when the selected id matches no listed customer.
-            __builder.AddContent(8, SelectedCustomer?.Name ?? "Klant");
-            __builder.CloseElement();
-            __builder.AddMarkupContent(9, "\r\n        ");
-            __builder.OpenElement(10, "ul");
-            __builder.AddAttribute(11, "class", "dropdown-menu account-switch");
+            builder.AddContent(8, SelectedCustomer?.Name ?? "Klant");
+            builder.CloseElement();
+            builder.AddMarkupContent(9, "\r\n        ");
+            builder.OpenElement(10, "ul");
+            builder.AddAttribute(11, "class", "dropdown-menu account-switch");
             foreach (ShopCustomer customer in Customers)
             {
-                __builder.OpenElement(12, "li");
-                __builder.OpenElement(13, "button");
-                __builder.AddAttribute(14, "class", "dropdown-item");
-                __builder.AddAttribute(15, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
+                builder.OpenElement(12, "li");
+                builder.OpenElement(13, "button");
+                builder.AddAttribute(14, "class", "dropdown-item");
+                builder.AddAttribute(15, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
                 {
                     CustomerId = customer.Id;
                 }));
-                __builder.AddAttribute(16, "type", "button");
-                __builder.AddContent(17, customer.Name);
-                __builder.CloseElement();
-                __builder.CloseElement();
+                builder.AddAttribute(16, "type", "button");
+                builder.AddContent(17, customer.Name);
+                builder.CloseElement();
+                builder.CloseElement();
             }
-            __builder.CloseElement();
-            __builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
         }
     }
 

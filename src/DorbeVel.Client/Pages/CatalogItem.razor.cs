@@ -291,26 +291,26 @@ namespace DorbeVel.Client.Pages
             return price != decimal.Zero ? price.ToString("N2", culture) : "dagprijs";
         }
 
-        protected override void BuildRenderTree(RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
             // Every price and date on the page is formatted in Dutch, whatever culture the browser
             // uses.
             var culture = CultureInfo.CreateSpecificCulture("nl-NL");
 
-            __builder.OpenComponent<PageTitle>(0);
-            __builder.AddAttribute(1, "ChildContent", (RenderFragment)(titleBuilder =>
+            builder.OpenComponent<PageTitle>(0);
+            builder.AddAttribute(1, "ChildContent", (RenderFragment)(titleBuilder =>
             {
                 titleBuilder.AddContent(2, Item?.Item.Name ?? "Bestellen");
                 titleBuilder.AddContent(3, " | Demo Bestelportaal");
             }));
-            __builder.CloseComponent();
-            __builder.AddMarkupContent(4, "\r\n");
-            __builder.OpenElement(5, "div");
-            __builder.AddAttribute(6, "class", "item-details");
+            builder.CloseComponent();
+            builder.AddMarkupContent(4, "\r\n");
+            builder.OpenElement(5, "div");
+            builder.AddAttribute(6, "class", "item-details");
             if (IsLoading)
             {
-                __builder.OpenComponent<DorbeVel.Client.Components.Spinner>(7);
-                __builder.CloseComponent();
+                builder.OpenComponent<DorbeVel.Client.Components.Spinner>(7);
+                builder.CloseComponent();
             }
 
             // Both checks are needed because Item and Cart are only assigned once an item has
@@ -323,18 +323,18 @@ namespace DorbeVel.Client.Pages
                 bool isWeight = "kg".Equals(Item.SelectedUnit.Unit, StringComparison.InvariantCultureIgnoreCase);
                 bool hasImage = !string.IsNullOrEmpty(Item.Image);
 
-                __builder.OpenComponent<EditForm>(8);
-                __builder.AddAttribute(9, "Model", Cart);
-                __builder.AddAttribute(10, "ChildContent", (RenderFragment<EditContext>)(context => formBuilder => BuildItemDetails(formBuilder, culture, isWeight, hasImage)));
-                __builder.CloseComponent();
+                builder.OpenComponent<EditForm>(8);
+                builder.AddAttribute(9, "Model", Cart);
+                builder.AddAttribute(10, "ChildContent", (RenderFragment<EditContext>)(context => formBuilder => BuildItemDetails(formBuilder, culture, isWeight, hasImage)));
+                builder.CloseComponent();
                 // Sequence numbers resume at 193 because BuildItemDetails uses 11 through 192. New
                 // elements need numbers that do not collide with those ranges.
-                __builder.OpenComponent<DorbeVel.Client.Components.ListItemDialog>(193);
-                __builder.AddAttribute(194, "ItemName", Item.Item.Name);
-                __builder.AddAttribute(195, "Model", AddToListForm);
-                __builder.CloseComponent();
+                builder.OpenComponent<DorbeVel.Client.Components.ListItemDialog>(193);
+                builder.AddAttribute(194, "ItemName", Item.Item.Name);
+                builder.AddAttribute(195, "Model", AddToListForm);
+                builder.CloseComponent();
             }
-            __builder.CloseElement();
+            builder.CloseElement();
         }
 
         /// <summary>
