@@ -72,8 +72,7 @@ public class CartConfirmed : ComponentBase
 
                 // ConfigureAwait(true) keeps the continuation on the renderer's context so setting
                 // Payment and State stays safe.
-                var result = await WeegbaasShopClient.CheckPaymentStatusAsync(OrderId).ConfigureAwait(true);
-                Payment = result;
+                Payment = await WeegbaasShopClient.CheckPaymentStatusAsync(OrderId).ConfigureAwait(true);
             }
             catch (Exception exception)
             {
@@ -105,9 +104,8 @@ public class CartConfirmed : ComponentBase
         {
             var redirectUrl = Configuration.GetValue<string>("PaymentRedirect");
 
-            var result =
+            Payment =
                 await WeegbaasShopClient.CreatePaymentAsync(OrderId, new Uri(redirectUrl!)).ConfigureAwait(true);
-            Payment = result;
 
             if (!string.IsNullOrEmpty(Payment.PaymentRedirect))
             {
