@@ -114,11 +114,11 @@ public sealed class Catalog : ComponentBase, IDisposable
         {
             if (item.Children.Any())
             {
-                var storage = this.FindCategoryById(item.Children);
+                var category = this.FindCategoryById(item.Children);
 
-                if (storage is not null)
+                if (category is not null)
                 {
-                    return storage;
+                    return category;
                 }
             }
         }
@@ -199,7 +199,7 @@ public sealed class Catalog : ComponentBase, IDisposable
                     ItemNumber = item.Item.ItemNumber,
                     Pieces = item.Pieces.Value,
                     PriceSource = item.SelectedUnit.PriceSource,
-                    Quantity = item.Pieces.Value * ((item.UnitWeight ?? 1000) / weightDivider),
+                    Quantity = item.Pieces.Value * ((item.UnitWeight ?? weightDivider) / weightDivider),
                     Unit = item.SelectedUnit.Unit,
                     UnitPrice = item.SelectedUnit.Price,
                     UnitWeight = item.UnitWeight is not null and > 0 ? item.UnitWeight / weightDivider : null,
