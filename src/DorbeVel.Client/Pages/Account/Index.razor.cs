@@ -173,8 +173,8 @@ namespace DorbeVel.Client.Pages.Account
         {
             // Detach both handlers. The model outlives no one else, but pending lookups could
             // otherwise call Validate and StateHasChanged on a disposed component.
-            Model.BillingAddress.PropertyChanged -= new PropertyChangedEventHandler(HandleBillingAddressChanged);
-            Model.PropertyChanged -= new PropertyChangedEventHandler(HandleModelChanged);
+            Model.BillingAddress.PropertyChanged -= HandleBillingAddressChanged;
+            Model.PropertyChanged -= HandleModelChanged;
         }
 
         /// <summary>
@@ -401,7 +401,7 @@ namespace DorbeVel.Client.Pages.Account
             if (isReadOnly)
             {
                 // Address and town are filled by the postcode lookup, not typed by the user.
-                builder.AddAttribute(3, "readonly", (object)true);
+                builder.AddAttribute(3, "readonly", true);
             }
 
             // When no type is passed, the attribute is omitted and InputText uses its default.
