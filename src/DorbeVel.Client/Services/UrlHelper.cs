@@ -22,7 +22,7 @@ public static class UrlHelper
         }
         // Runs of letters and digits joined by dashes and lowercased, e.g. "Pizza & Pasta!" gives
         // "pizza-pasta"; input with none of them gives an empty string.
-        return string.Join("-", Regex.Matches(input, "[A-Za-z0-9]+").Cast<Match>().Select(m => m.Value)).ToLowerInvariant();
+        return string.Join("-", Regex.Matches(input, "[A-Za-z0-9]+").Select(m => m.Value)).ToLowerInvariant();
     }
 
     public static string RewriteImageLink(in string input, string format = "png", int? width = null, int? height = null, short quality = 95, bool min = false)
