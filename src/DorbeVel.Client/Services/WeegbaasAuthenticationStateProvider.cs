@@ -71,21 +71,21 @@ public class WeegbaasAuthenticationStateProvider : AuthenticationStateProvider
             var user = await _weegbaas.GetUserInfoAsync().ConfigureAwait(false);
             if ( user != null && !string.IsNullOrEmpty(user.Id) )
             {
-                var identifier = new List<Claim>(user.Customers.Select(c => new Claim("customer-id", c.Id.ToString(CultureInfo.InvariantCulture))));
+                var claims = new List<Claim>(user.Customers.Select(c => new Claim("customer-id", c.Id.ToString(CultureInfo.InvariantCulture))));
                 // The name claim is added only for users with at least one customer.
                 if ( user.Customers.Any() )
                 {
-                    identifier.Add(new Claim(ClaimName, user.CustomerName));
+                    claims.Add(new Claim(ClaimName, user.CustomerName));
                     // Sets the impersonated customer only when none is chosen yet.
                     SharedDataService.ImpersonatedCustomer ??= user.Customer;
                 }
 
                 if ( user.Roles != null )
                 {
-                    identifier.AddRange(user.Roles.Select(r => new Claim(ClaimRole, r)));
+                    claims.AddRange(user.Roles.Select(r => new Claim(ClaimRole, r)));
                 }
 
-                CurrentPrincipal = new ClaimsPrincipal(new ClaimsIdentity(identifier, "Weegbaas", ClaimName, ClaimRole));
+                CurrentPrincipal = new ClaimsPrincipal(new ClaimsIdentity(claims, "Weegbaas", ClaimName, ClaimRole));
                 _logger.LogDebug("User {UserId} is authenticated.", user.Id);
                 return;
             }
