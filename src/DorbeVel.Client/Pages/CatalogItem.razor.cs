@@ -88,7 +88,7 @@ namespace DorbeVel.Client.Pages
                 // Converts the portion weight entered in grams to kilograms; for example 250
                 // becomes 0.25. A null weight stays null, so the quantity below falls back to the
                 // piece count.
-                var unitWeight = Cart.UnitWeight == null ? (decimal?)null : Cart.UnitWeight / 1000m;
+                var unitWeight = Cart.UnitWeight == null ? null : Cart.UnitWeight / 1000m;
                 // Joins the selected option ids from every group against the item's own options to
                 // pick up their names. An id with no matching option is dropped, and an id that
                 // matches several options yields one entry per match.
