@@ -8,11 +8,4 @@ namespace DorbeVel.Client.Models
         Category,
         Favorite
     }
-
-    public enum ViewState
-    {
-        Default,
-        Busy,
-        Loading
-    }
 }

@@ -1,0 +1,9 @@
+namespace DorbeVel.Client.Models
+{
+    public enum ViewState
+    {
+        Default,
+        Busy,
+        Loading
+    }
+}
